@@ -329,13 +329,15 @@ public sealed class AdminKeyStore
     /// <summary>Mark a key activated on a PC.</summary>
     public void MarkActivated(string keyId, string hwid)
     {
+        var now = DateTimeOffset.UtcNow;
         ApplyActivationReport(new ActivationReport
         {
             KeyId = keyId,
             Hwid = hwid,
             CustomerName = "",
-            ActivatedUtc = DateTimeOffset.UtcNow,
+            ActivatedUtc = now,
             MachineName = "",
+            Signature = new LocalLicense { KeyId = keyId, DurationCode = "", Hwid = hwid, ActivatedUtc = now }.ComputeSignature(),
         });
     }
 
