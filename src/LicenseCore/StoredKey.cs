@@ -5,8 +5,8 @@ namespace HighlightAnswer.LicenseCore;
 
 public enum KeyStatus { Unused, Active, Expired, Revoked, Deleted }
 
-/// <summary>One row of keys-db.json.</summary>
-public sealed class StoredKey
+/// <summary>One row of keys-db.json (CloudKeyDto carries it in admin-state).</summary>
+public class StoredKey
 {
     public string KeyId { get; set; } = "";
     public string DurationCode { get; set; } = "";

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace HighlightAnswer.LicenseCore;
 
 /// <summary>Where the licence Cloud Worker is.</summary>
@@ -28,41 +30,11 @@ public sealed class AdminCloudState
 }
 
 /// <summary>A StoredKey as it travels in admin-state.</summary>
-public sealed class CloudKeyDto
+public sealed class CloudKeyDto : StoredKey
 {
-    public string KeyId { get; set; } = "";
-    public string DurationCode { get; set; } = "";
-    public string KeyString { get; set; } = "";
-    public DateTimeOffset CreatedUtc { get; set; }
-    public string BoundHwid { get; set; } = "";
-    public KeyStatus Status { get; set; }
-    public string Customer { get; set; } = "";
-    public string Notes { get; set; } = "";
-    public string BulkFileNumber { get; set; } = "";
-    public DateTimeOffset? ExpiresUtc { get; set; }
-    public string ActivatedHwid { get; set; } = "";
-    public DateTimeOffset? ActivatedUtc { get; set; }
-    public string MachineName { get; set; } = "";
-    public List<string>? AllowedHwids { get; set; }
-    public int MaxDevices { get; set; } = 1;
-    public string DiscordUserId { get; set; } = "";
-    public DateTimeOffset? DiscordLinkedUtc { get; set; }
+    public static CloudKeyDto FromStored(StoredKey k) =>
+        JsonSerializer.Deserialize<CloudKeyDto>(JsonSerializer.Serialize(k))!;
 
-    public static CloudKeyDto FromStored(StoredKey k) => new()
-    {
-        KeyId = k.KeyId, DurationCode = k.DurationCode, KeyString = k.KeyString, CreatedUtc = k.CreatedUtc,
-        BoundHwid = k.BoundHwid, Status = k.Status, Customer = k.Customer, Notes = k.Notes,
-        BulkFileNumber = k.BulkFileNumber, ExpiresUtc = k.ExpiresUtc, ActivatedHwid = k.ActivatedHwid,
-        ActivatedUtc = k.ActivatedUtc, MachineName = k.MachineName, AllowedHwids = k.AllowedHwids?.ToList(),
-        MaxDevices = k.MaxDevices, DiscordUserId = k.DiscordUserId, DiscordLinkedUtc = k.DiscordLinkedUtc,
-    };
-
-    public StoredKey ToStored() => new()
-    {
-        KeyId = (KeyId ?? "").Trim().ToUpperInvariant(), DurationCode = DurationCode, KeyString = KeyString,
-        CreatedUtc = CreatedUtc, BoundHwid = BoundHwid, Status = Status, Customer = Customer, Notes = Notes,
-        BulkFileNumber = BulkFileNumber, ExpiresUtc = ExpiresUtc, ActivatedHwid = ActivatedHwid,
-        ActivatedUtc = ActivatedUtc, MachineName = MachineName, AllowedHwids = AllowedHwids?.ToList(),
-        MaxDevices = MaxDevices, DiscordUserId = DiscordUserId, DiscordLinkedUtc = DiscordLinkedUtc,
-    };
+    public StoredKey ToStored() =>
+        JsonSerializer.Deserialize<StoredKey>(JsonSerializer.Serialize<StoredKey>(this))!;
 }
