@@ -57,7 +57,7 @@ public sealed class AdminKeyStore
         SyncRevokedIds();
         Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
         var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
-        File.WriteAllText(StorePath, json);
+        AtomicFile.WriteAllText(StorePath, json);
         RevocationList.PublishAll(RevokedKeyIds);
     }
 
@@ -112,7 +112,8 @@ public sealed class AdminKeyStore
         if (existing != null)
         {
             if (string.IsNullOrWhiteSpace(existing.KeyString) || existing.KeyString.Contains("portal", StringComparison.OrdinalIgnoreCase)
-                || existing.KeyString.Contains("cloud", StringComparison.OrdinalIgnoreCase))
+                || existing.KeyString.Contains("cloud", StringComparison.OrdinalIgnoreCase)
+                || existing.KeyString.Contains("remotely", StringComparison.OrdinalIgnoreCase))
                 existing.KeyString = keyString;
             if (!string.IsNullOrWhiteSpace(customer) && string.IsNullOrWhiteSpace(existing.Customer))
                 existing.Customer = customer;
@@ -232,8 +233,10 @@ public sealed class AdminKeyStore
         var ids = Keys
             .Where(k =>
                 string.Equals(NormalizeBulkFileNumber(k.BulkFileNumber), fileNo, StringComparison.OrdinalIgnoreCase) ||
+                // Notes name the batch only on rows from before BulkFileNumber ("bulk #100" is also in "bulk #1000").
+                string.IsNullOrWhiteSpace(k.BulkFileNumber) && (
                 (k.Notes ?? "").Contains("bulk #" + fileNo, StringComparison.OrdinalIgnoreCase) ||
-                (k.Notes ?? "").Contains("bulk#" + fileNo, StringComparison.OrdinalIgnoreCase))
+                (k.Notes ?? "").Contains("bulk#" + fileNo, StringComparison.OrdinalIgnoreCase)))
             .Select(k => k.KeyId.Trim().ToUpperInvariant())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -743,7 +746,9 @@ public sealed class AdminKeyStore
             if (k.ExpiresUtc != null)
                 local.ExpiresUtc = k.ExpiresUtc;
             if (!string.IsNullOrWhiteSpace(k.KeyString) && k.KeyString.StartsWith("HA1", StringComparison.OrdinalIgnoreCase)
-                && (string.IsNullOrWhiteSpace(local.KeyString) || local.KeyString.Contains("cloud", StringComparison.OrdinalIgnoreCase)))
+                && (string.IsNullOrWhiteSpace(local.KeyString) || local.KeyString.Contains("cloud", StringComparison.OrdinalIgnoreCase)
+                    || local.KeyString.Contains("portal", StringComparison.OrdinalIgnoreCase)
+                    || local.KeyString.Contains("remotely", StringComparison.OrdinalIgnoreCase)))
                 local.KeyString = k.KeyString;
             if (!string.IsNullOrWhiteSpace(k.Notes) && string.IsNullOrWhiteSpace(local.Notes))
                 local.Notes = k.Notes;

@@ -44,6 +44,10 @@ public sealed class AdminKeyStoreTests : LicenseTestBase
         Assert.Contains("Malformed", Assert.Throws<ArgumentException>(
             () => store.ImportExistingHa1("HA1-NOPE", LicenseDuration.Month)).Message);
 
+        var remote = LicenseKeyCodec.Generate(LicenseDuration.Month); // first seen through an activation report
+        Assert.Null(store.ApplyActivationReport(ReportOf(License(remote, "PCR"))));
+        Assert.Equal(remote, store.ImportExistingHa1(remote, LicenseDuration.Month).KeyString);
+
         var dead = LicenseKeyCodec.Generate(LicenseDuration.Day);
         store.DeleteForever(store.ImportExistingHa1(dead, LicenseDuration.Day).KeyId);
         Assert.Throws<InvalidOperationException>(() => store.ImportExistingHa1(dead, LicenseDuration.Day));
@@ -128,16 +132,18 @@ public sealed class AdminKeyStoreTests : LicenseTestBase
     public async Task RevokeBulkAsync_KillsEveryKeyOfTheBatch()
     {
         var store = new AdminKeyStore();
-        var batch = store.AddBulk(3, LicenseDuration.Week, "5");
+        var batch = store.AddBulk(3, LicenseDuration.Week, "100");
+        store.Keys.Add(new StoredKey { KeyId = "OLD001", Notes = "gift | bulk #100" }); // row from before BulkFileNumber
         var keep = store.AddNew(LicenseDuration.Week);
+        var nextBatch = store.AddBulk(1, LicenseDuration.Week, "1000"); // its note "bulk #1000" holds "bulk #100"
 
-        var (killed, error) = await store.RevokeBulkAsync("005");
+        var (killed, error) = await store.RevokeBulkAsync("100");
 
-        Assert.Equal(3, killed);
+        Assert.Equal(4, killed);
         Assert.StartsWith("Keys killed locally, but Cloud is not configured", error);
-        Assert.Equal(new[] { keep.KeyId }, AdminKeyStore.Load().Keys.Select(k => k.KeyId));
+        Assert.Equal(new[] { nextBatch[0].KeyId, keep.KeyId }, AdminKeyStore.Load().Keys.Select(k => k.KeyId));
         Assert.All(batch, r => Assert.True(store.IsDead(r.KeyId)));
-        Assert.Equal(0, store.RevokeBulk("5"));
+        Assert.Equal(0, store.RevokeBulk("100"));
     }
 
     [Fact]
@@ -174,8 +180,12 @@ public sealed class AdminKeyStoreTests : LicenseTestBase
     {
         var store = new AdminKeyStore();
         var local = store.AddNew(LicenseDuration.Month);
+        var remote = LicenseKeyCodec.Generate(LicenseDuration.Week); // reported here before its row came from the cloud
+        Assert.Null(store.ApplyActivationReport(ReportOf(License(remote, "PCR"))));
+        var reported = store.Keys[0];
         var json = $$"""
             {"keys":[{"keyId":"{{local.KeyId}}","status":1,"customer":"carol","activatedHwid":"pcz","maxDevices":2},
+                     {"keyId":"{{reported.KeyId}}","keyString":"{{remote}}","status":1},
                      {"keyId":"new001","durationCode":"W","keyString":"(from cloud)","status":0},
                      {"keyId":"DEAD01","durationCode":"M","status":1}],
              "revokedKeyIds":["dead01"],
@@ -189,6 +199,7 @@ public sealed class AdminKeyStoreTests : LicenseTestBase
         var merged = saved.FindByKeyId(local.KeyId)!;
         Assert.Equal((KeyStatus.Active, "carol", "PCZ", 2), (merged.Status, merged.Customer, merged.ActivatedHwid, merged.MaxDevices));
         Assert.Equal(("W", "12345"), (saved.FindByKeyId("NEW001")!.DurationCode, saved.FindByKeyId("NEW001")!.DiscordUserId));
+        Assert.Equal(remote, saved.FindByKeyId(reported.KeyId)!.KeyString);
         Assert.Null(saved.FindByKeyId("DEAD01"));
         Assert.True(saved.IsDead("dead01"));
         Assert.Equal("PCF", saved.FreeWeekUsedHwids.Single().Hwid);
