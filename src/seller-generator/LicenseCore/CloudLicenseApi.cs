@@ -450,11 +450,11 @@ public static class CloudLicenseApi
             string json;
             if (!string.IsNullOrWhiteSpace(customerEmail) && customerEmail.Contains('@'))
             {
-                json = $"{{\"key_id\":{System.Text.Json.JsonSerializer.Serialize(keyId)},\"email\":{System.Text.Json.JsonSerializer.Serialize(customerEmail)},\"delete_user\":true}}";
+                json = $"{{\"key_id\":{JsonSerializer.Serialize(keyId)},\"email\":{JsonSerializer.Serialize(customerEmail)},\"delete_user\":true}}";
             }
             else
             {
-                json = $"{{\"key_id\":{System.Text.Json.JsonSerializer.Serialize(keyId)},\"delete_user\":true}}";
+                json = $"{{\"key_id\":{JsonSerializer.Serialize(keyId)},\"delete_user\":true}}";
             }
             using var req = new HttpRequestMessage(HttpMethod.Post, portalBaseUrl + "/api/admin/revoke-license");
             req.Headers.TryAddWithoutValidation("X-Api-Key", apiSecret);
@@ -565,16 +565,16 @@ public static class CloudLicenseApi
 
     public sealed class PortalLicenseRow
     {
-        [System.Text.Json.Serialization.JsonPropertyName("key_id")] public string? KeyId { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("license_key")] public string? LicenseKey { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("bound_hwid")] public string? BoundHwid { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("user_email")] public string? UserEmail { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("discord_user_id")] public string? DiscordUserId { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("discord_username")] public string? DiscordUsername { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("status")] public string? Status { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("expires_utc")] public string? ExpiresUtc { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("license_type")] public string? LicenseType { get; set; }
-        [System.Text.Json.Serialization.JsonPropertyName("source")] public string? Source { get; set; }
+        [JsonPropertyName("key_id")] public string? KeyId { get; set; }
+        [JsonPropertyName("license_key")] public string? LicenseKey { get; set; }
+        [JsonPropertyName("bound_hwid")] public string? BoundHwid { get; set; }
+        [JsonPropertyName("user_email")] public string? UserEmail { get; set; }
+        [JsonPropertyName("discord_user_id")] public string? DiscordUserId { get; set; }
+        [JsonPropertyName("discord_username")] public string? DiscordUsername { get; set; }
+        [JsonPropertyName("status")] public string? Status { get; set; }
+        [JsonPropertyName("expires_utc")] public string? ExpiresUtc { get; set; }
+        [JsonPropertyName("license_type")] public string? LicenseType { get; set; }
+        [JsonPropertyName("source")] public string? Source { get; set; }
     }
 
     /// <summary>Hub / escrow sync — all non-revoked Portal rows for admin matching.</summary>
@@ -694,7 +694,7 @@ public static class CloudLicenseApi
     {
         baseUrl = NormalizeBase(baseUrl);
         apiSecret = (apiSecret ?? "").Trim();
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.AppendLine("URL: " + baseUrl);
 
         try
