@@ -859,10 +859,8 @@ public sealed class AdminKeyStore
         if (pushErr != null)
             return pushErr;
         Save();
-        var keysN = Keys.Count;
-        var actsN = acts?.Count ?? 0;
         var portalMsg = repairOk ? "portal Discord repair OK" : ("portal repair skip: " + repairMsg);
-        return $"OK — {keysN} keys, {actsN} activation(s), {portalHits} portal row(s). {portalMsg}";
+        return $"OK — {Keys.Count} keys, {acts?.Count ?? 0} activation(s), {portalHits} portal row(s). {portalMsg}";
     }
 
     /// <summary>Pull only (no push).</summary>
@@ -889,10 +887,8 @@ public sealed class AdminKeyStore
         var portalHits = MergePortalLicenses(portalRows);
 
         Save();
-        var keysN = Keys.Count;
-        var actsN = acts?.Count ?? 0;
         var portalMsg = repairOk ? "portal Discord repair OK" : ("portal repair skip: " + repairMsg);
-        return $"OK (pull) — {keysN} keys, {actsN} activation(s), {portalHits} portal. {portalMsg}";
+        return $"OK (pull) — {Keys.Count} keys, {acts?.Count ?? 0} activation(s), {portalHits} portal. {portalMsg}";
     }
 
     private static string PortalLicenseTypeToDurationCode(string? licenseType, string? source)

@@ -34,8 +34,7 @@ public static class CloudLicenseApi
             ConnectTimeout = TimeSpan.FromSeconds(6),
             PooledConnectionLifetime = TimeSpan.FromMinutes(2)
         };
-        var c = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(12) };
-        return c;
+        return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(12) };
     }
 
     public static bool IsConfigured(SellerConfig? cfg)
