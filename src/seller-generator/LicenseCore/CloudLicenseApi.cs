@@ -235,10 +235,6 @@ public static class CloudLicenseApi
         }
     }
 
-    /// <summary>
-    /// Admin: add calendar days to Portal license (stacks after current expiry; D1 aldevel-portal only).
-    /// Use 1w/1m/1y or addDays=7/30/365 — block-safe, not Cloud /generate-keys.
-    /// </summary>
     public sealed class ExtendLicenseResult
     {
         public string KeyId { get; set; } = "";
@@ -247,6 +243,10 @@ public static class CloudLicenseApi
         public DateTimeOffset? ExpiresUtc { get; set; }
     }
 
+    /// <summary>
+    /// Admin: add calendar days to Portal license (stacks after current expiry; D1 aldevel-portal only).
+    /// Use 1w/1m/1y or addDays=7/30/365 — block-safe, not Cloud /generate-keys.
+    /// </summary>
     public static async Task<(string? error, ExtendLicenseResult? result)> ExtendLicenseAsync(
         string keyId, string? plan, int? addDays,
         string? portalBaseUrl, string apiSecret, CancellationToken ct = default)
