@@ -778,12 +778,12 @@ public sealed class AdminKeyStore
         foreach (var kv in map)
         {
             var id = (kv.Key ?? "").Trim().ToUpperInvariant();
-            var did = (kv.Value ?? "").Trim();
-            if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(did)) continue;
+            var discordUserId = (kv.Value ?? "").Trim();
+            if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(discordUserId)) continue;
             var row = FindByKeyId(id);
             if (row == null) continue;
-            if (string.Equals(row.DiscordUserId, did, StringComparison.Ordinal)) continue;
-            row.DiscordUserId = did;
+            if (string.Equals(row.DiscordUserId, discordUserId, StringComparison.Ordinal)) continue;
+            row.DiscordUserId = discordUserId;
             row.DiscordLinkedUtc ??= DateTimeOffset.UtcNow;
         }
     }
@@ -958,10 +958,10 @@ public sealed class AdminKeyStore
 
             if (!string.IsNullOrWhiteSpace(p.DiscordUserId))
             {
-                var did = p.DiscordUserId.Trim();
-                if (!string.Equals(local.DiscordUserId, did, StringComparison.Ordinal))
+                var discordUserId = p.DiscordUserId.Trim();
+                if (!string.Equals(local.DiscordUserId, discordUserId, StringComparison.Ordinal))
                 {
-                    local.DiscordUserId = did;
+                    local.DiscordUserId = discordUserId;
                     local.DiscordLinkedUtc ??= DateTimeOffset.UtcNow;
                     rowChanged = true;
                 }
